@@ -1,0 +1,20 @@
+using System.Net.Http;
+using IXVANOR.Cam.DataService.Contracts.Authorization;
+using IXVANOR.Cam.DataService.Contracts.NetworkFavorites;
+using IXVANOR.Cam.DataService.ValteRia.Configuration;
+using IXVANOR.Mapping.Tool.DataContracts;
+using IXVANOR.Mapping.Tool.Logger;
+
+namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
+{
+  /// <summary>
+  /// Identifies this client to the server's authorization; both values are compiled in, so changing
+  /// them needs a rebuild.
+  /// </summary>
+  internal static class ClientCredentials
+  {
+    internal const string ClientId = "<client-id>";
+    internal const string SharedSecret =
+      "<shared-secret>";
+  }
+}

@@ -1,0 +1,19 @@
+using System.Net.Http;
+using IXVANOR.Cam.DataService.Contracts.Authorization;
+using IXVANOR.Cam.DataService.ValteRia.Configuration;
+
+namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
+{
+  /// <summary>
+  /// Reasons a license grant request can be refused by the server.
+  /// </summary>
+  internal enum GrantErrorReason
+  {
+    NoFreeLicenseAvailable,
+    LicenseAlreadyGrantedToUser,
+    UnknownModule,
+    UserNotAllowedForNamedLicense,
+    UserNotAllowedForPlantLicense,
+    LicenseSessionMissingInClaims
+  }
+}
