@@ -217,16 +217,17 @@ namespace IXVANOR.Cam.DataService.ValteRia
 					scopeResponse = await _licenseApiClient.CreateScopeAsync();
 				});
 
+				// The scope id is recorded before the module check, the grant request and before
+				// CamApiClient exists, so all run, and Dispose closes the scope, only once the
+				// authentication client knows the scope.
+				_authenticationClient.SetLicenseScopeId(scopeResponse.LicenseScopeId);
+
 				// A module missing from the scope is reported as UnauthorizedAccessException
 				// carrying the module name. The catch below turns it into InitializationException.
 				if (!scopeResponse.AllowedModules.Contains(_interfaceModule))
 				{
 					throw new UnauthorizedAccessException(_interfaceModule);
 				}
-
-				// The scope id is recorded before the grant request and before CamApiClient
-				// exists, so both run only once the authentication client knows the scope.
-				_authenticationClient.SetLicenseScopeId(scopeResponse.LicenseScopeId);
 
 				// License request:
 				LicenseGrantResponse grantResponse = null;

@@ -1,9 +1,6 @@
 using System.Net.Http;
-using IXVANOR.Cam.DataService.Contracts.Authorization;
-using IXVANOR.Cam.DataService.Contracts.NetworkFavorites;
 using IXVANOR.Cam.DataService.ValteRia.Configuration;
 using IXVANOR.Mapping.Tool.DataContracts;
-using IXVANOR.Mapping.Tool.Logger;
 
 namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
 {

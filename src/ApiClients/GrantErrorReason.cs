@@ -1,5 +1,4 @@
 using System.Net.Http;
-using IXVANOR.Cam.DataService.Contracts.Authorization;
 using IXVANOR.Cam.DataService.ValteRia.Configuration;
 
 namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
