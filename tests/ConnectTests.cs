@@ -1,3 +1,4 @@
+using System.IO;
 using IXVANOR.Cam.DataService.Contracts;
 using Xunit;
 
@@ -29,6 +30,21 @@ namespace IXVANOR.Cam.DataService.ValteRia.Tests
             Assert.Throws<InitializationException>(() => client.GetMachines());
             client.Dispose();
             Assert.Empty(_server.Data.OpenScopes);
+        }
+
+        [Fact]
+        public void ProxySettingsOn_CarryLoginAndLicenceCallsThroughTheProxy()
+        {
+            var assembly = StubServerFixture.WriteHostConfig(File.ReadAllText(typeof(CamDataServiceClient).Assembly.Location + ".config")
+                .Replace("http://localhost:5080", "http://login.test")
+                .Replace("<proxySettings mode=\"Off\" />", $"<proxySettings mode=\"On\" address=\"{_server.Address}\" />"));
+            var scopesBefore = _server.Data.LastScopeId;
+
+            using (var client = new CamDataServiceClient(assembly, "cam", "cam-password"))
+            {
+                Assert.Throws<InitializationException>(() => client.Connect());
+            }
+            Assert.Equal(1, _server.Data.LastScopeId - scopesBefore);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Security.Authentication;
@@ -25,10 +24,7 @@ namespace IXVANOR.Cam.DataService.ValteRia.Tests
                 Assert.False(client.IsConnected);
             }
 
-            var directory = Directory.CreateTempSubdirectory().FullName;
-            var assembly = Path.Combine(directory, "Host.dll");
-            File.WriteAllText(assembly, "");
-            File.WriteAllText(assembly + ".config", "<configuration />");
+            var assembly = StubServerFixture.WriteHostConfig("<configuration />");
             Assert.Throws<ConfigurationErrorsException>(() => new CamDataServiceClient(assembly, "cam", "cam-password"));
         }
 

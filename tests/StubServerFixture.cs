@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using IXVANOR.Cam.DataService.ValteRia.ApiClients;
@@ -54,6 +55,17 @@ namespace IXVANOR.Cam.DataService.ValteRia.Tests
             Set(client, "_isInitialized", true);
             Set(client, "_isConnected", true);
             return client;
+        }
+
+        /// <summary>
+        /// Writes an empty host assembly with the given config beside it and gives its path.
+        /// </summary>
+        internal static string WriteHostConfig(string config)
+        {
+            var assembly = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Host.dll");
+            File.WriteAllText(assembly, "");
+            File.WriteAllText(assembly + ".config", config);
+            return assembly;
         }
 
         private static void Set(CamDataServiceClient client, string field, object value)
