@@ -217,9 +217,8 @@ namespace IXVANOR.Cam.DataService.ValteRia
 					scopeResponse = await _licenseApiClient.CreateScopeAsync();
 				});
 
-				// The scope id is recorded before the module check, the grant request and before
-				// CamApiClient exists, so all run, and Dispose closes the scope, only once the
-				// authentication client knows the scope.
+				// The scope id is recorded at once, so the grant request, CamApiClient and the
+				// scope's close in Dispose, also after a refused module, all carry the scope.
 				_authenticationClient.SetLicenseScopeId(scopeResponse.LicenseScopeId);
 
 				// A module missing from the scope is reported as UnauthorizedAccessException
