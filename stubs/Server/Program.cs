@@ -105,7 +105,7 @@ public static class Program
     private static void MapData(WebApplication app, StubData data)
     {
         var api = app.MapGroup("/api");
-        api.MapGet("/Tools/{toolId}/available", (string toolId) => Json(data.Tools.Any(t => t.Tool.Id == toolId)));
+        api.MapGet("/Tools/{toolId}/available", (string toolId) => Json(FindTool(data, toolId) != null));
         api.MapGet("/Tools/{toolId}/states", (string toolId) =>
             FindTool(data, toolId) == null ? Invalid($"Unknown tool '{toolId}'.") : Json(data.States.GetValueOrDefault(toolId) ?? []));
         api.MapGet("/Assets/{assetId}/files", (string assetId) =>
