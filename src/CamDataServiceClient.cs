@@ -1019,10 +1019,12 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		{
 			try
 			{
-				// This blocks the calling thread until the task finishes. The blocking wrappers
+				// This blocks the calling thread until the task finishes. The task runs on a
+				// thread-pool thread, so its awaits don't wait for the caller's synchronization
+				// context (a UI thread's, say) that this call blocks. The blocking wrappers
 				// read their captured local only after this returns, so by then the local holds
 				// the task result or the exception has already propagated.
-				asyncAction().GetAwaiter().GetResult();
+				Task.Run(asyncAction).GetAwaiter().GetResult();
 			}
 			catch (AggregateException ex) // throws to caller the orignal (not aggregated) exception
 			{

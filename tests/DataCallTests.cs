@@ -31,6 +31,23 @@ namespace IXVANOR.Cam.DataService.ValteRia.Tests
         {
             Assert.True(_client.IsToolAvailable("T100"));
             Assert.False(_client.IsToolAvailable("T999"));
+
+            // From a UI thread, whose context can run nothing posted to it while the call blocks it.
+            var available = false;
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+                available = _client.IsToolAvailable("T100");
+            }) { IsBackground = true };
+            uiThread.Start();
+            Assert.True(uiThread.Join(TimeSpan.FromSeconds(30)), "the blocking call hung on the caller's context");
+            Assert.True(available);
+        }
+
+        private sealed class BlockedThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            { }
         }
 
         [Fact]
