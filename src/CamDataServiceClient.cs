@@ -114,8 +114,8 @@ namespace IXVANOR.Cam.DataService.ValteRia
 			Logger.Logger.Info(String.Format("Username: {0}", username));
 			// The mask keeps the password's length. A null password throws here, so both
 			// constructors require a non-null password.
-			string log_password = new string('*', password.Length); // never log passwords
-			Logger.Logger.Info(String.Format("Password: {0}", log_password));
+			string maskedPassword = new string('*', password.Length); // never log passwords
+			Logger.Logger.Info(String.Format("Password: {0}", maskedPassword));
 			Logger.Logger.Info(String.Format("Proxy: {0}", proxy));
 			Logger.Logger.Info(String.Format("DebugMode: {0}", debugMode));
 
@@ -147,8 +147,8 @@ namespace IXVANOR.Cam.DataService.ValteRia
 			Logger.Logger.Info(String.Format("InterfaceModule: {0}", interfaceModule));
 			Logger.Logger.Info(String.Format("Username: {0}", username));
 			// Same masking as in the configuration constructor; the password must not be null.
-			string log_password = new string('*', password.Length); // never log passwords
-			Logger.Logger.Info(String.Format("Password: {0}", log_password));
+			string maskedPassword = new string('*', password.Length); // never log passwords
+			Logger.Logger.Info(String.Format("Password: {0}", maskedPassword));
 			Logger.Logger.Info(String.Format("DebugMode: {0}", debugMode));
 
 			_loginServiceAddress = loginServiceAddress;
@@ -212,7 +212,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 					_dataServiceAddress);
 
 				LicenseScopeResponse scopeResponse = null;
-				RunSychronously(async () =>
+				RunSynchronously(async () =>
 				{
 					scopeResponse = await _licenseApiClient.CreateScopeAsync();
 				});
@@ -231,7 +231,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 				// License request:
 				LicenseGrantResponse grantResponse = null;
 				Logger.Logger.Trace(String.Format("License Scope: {0}", scopeResponse.LicenseScopeId));
-				RunSychronously(async () =>
+				RunSynchronously(async () =>
 				{
 					grantResponse = await _licenseApiClient.GrantLicenseAsync(_interfaceModule);
 				});
@@ -310,7 +310,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 				{
 					try
 					{
-						RunSychronously(async () =>
+						RunSynchronously(async () =>
 						{
 							await _licenseApiClient.SendHeartbeatAsync();
 						});
@@ -340,10 +340,10 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public bool IsToolAvailable(string toolId)
 		{
 			var available = false;
-			// The local is assigned inside the lambda, and RunSychronously finishes the task
+			// The local is assigned inside the lambda, and RunSynchronously finishes the task
 			// before the local is read. A failure therefore propagates as an exception instead of
 			// returning the initial false.
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				available = await IsToolAvailableAsync(toolId);
 			});
@@ -374,7 +374,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public Tool GetTool(string toolId)
 		{
 			Tool tool = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				tool = await GetToolAsync(toolId);
 			});
@@ -410,7 +410,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public Stream GetFilePackage(string assetId, MappingFileType? fileTypeFilter = null)
 		{
 			Stream filePackage = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				filePackage = await GetFilePackageAsync(assetId, fileTypeFilter);
 			});
@@ -442,7 +442,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public List<SolidConverterFileInfo> GetFileInfos(string assetId)
 		{
 			List<SolidConverterFileInfo> fileInfos = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				fileInfos = await GetFileInfosAsync(assetId);
 			});
@@ -480,7 +480,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public List<Tool> GetTools(RequestFilter requestFilter)
 		{
 			List<Tool> tools = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				tools = await GetToolsAsync(requestFilter);
 			});
@@ -518,7 +518,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public MappedToolList GetMappedToolList(string toolListId)
 		{
 			MappedToolList toolList = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				toolList = await GetMappedToolListAsync(toolListId);
 			});
@@ -554,7 +554,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public Tool GetToolMergedWithListMapping(string toolListId, int listPosition)
 		{
 			Tool tool = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				tool = await GetToolMergedWithListMappingAsync(toolListId, listPosition);
 			});
@@ -590,7 +590,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public bool ListExists(string toolListId)
 		{
 			var listExists = false;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				listExists = await ListExistsAsync(toolListId);
 			});
@@ -619,7 +619,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public ToolList GetToolList(string toolListId)
 		{
 			ToolList toolList = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				toolList = await GetToolListAsync(toolListId);
 			});
@@ -658,7 +658,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 			string workpieceDescription = "", string toolListId = "")
 		{
 			List<SimpleToolList> toolLists = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				toolLists = await GetToolListsAsync(materialId, machineId, ncProgramId, workpieceDescription, toolListId);
 			});
@@ -701,12 +701,12 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		/// <returns>Success</returns>
 		public bool TransferList(ToolList toolList, bool deleteExistingList, ToolListEntryTypeFlags? deleteExistingEntries)
 		{
-			bool transfered = false;
-			RunSychronously(async () =>
+			bool transferred = false;
+			RunSynchronously(async () =>
 			{
-				transfered = await TransferListAsync(toolList, deleteExistingList, deleteExistingEntries);
+				transferred = await TransferListAsync(toolList, deleteExistingList, deleteExistingEntries);
 			});
-			return transfered;
+			return transferred;
 		}
 
 		/// <summary>
@@ -737,7 +737,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public SystemInfo GetSystemData()
 		{
 			SystemInfo systemInfo = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				systemInfo = await GetSystemDataAsync();
 			});
@@ -773,7 +773,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public List<Machine> GetMachines()
 		{
 			List<Machine> machines = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				machines = await GetMachinesAsync();
 			});
@@ -809,7 +809,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		public List<ToolState> GetToolStates(string toolId)
 		{
 			List<ToolState> states = null;
-			RunSychronously(async () =>
+			RunSynchronously(async () =>
 			{
 				states = await GetToolStatesAsync(toolId);
 			});
@@ -1015,7 +1015,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 		#region Synchronous API call functions
 
 		// Runs an asynchronous function synchronously
-		private void RunSychronously(Func<Task> asyncAction)
+		private void RunSynchronously(Func<Task> asyncAction)
 		{
 			try
 			{
