@@ -97,7 +97,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 			}
 
 			var loginServiceAddress = globalLineSection.LoginServiceAddress.Value;
-			var dataServiceAddress = (string)null;
+			string dataServiceAddress = null;
 			// DataServiceAddress is the only element checked for absence. When it is missing, the
 			// address is taken from the login response in DoConnect.
 			if (globalLineSection.DataServiceAddress != null)
@@ -945,7 +945,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 			}
 		}
 
-		private void LogToolStates(List<IXVANOR.Mapping.Tool.DataContracts.Models.ToolState> states)
+		private void LogToolStates(List<ToolState> states)
 		{
 			Logger.Logger.Trace("[States]");
 			foreach (var state in states)
@@ -981,7 +981,7 @@ namespace IXVANOR.Cam.DataService.ValteRia
 			foreach (var entry in toolList.ToolListEntries)
 			{
 				Logger.Logger.Trace(string.Format("[{0} / {1} / TN: {2} / DN: {3}]",
-					entry.EntryId, entry.Type.ToString(), entry.ToolNumber, entry.DuploNumber));
+					entry.EntryId, entry.Type, entry.ToolNumber, entry.DuploNumber));
 				
 				// Entries without offset registers are tolerated, but ToolListEntries itself must
 				// be non-null.

@@ -36,8 +36,7 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
         {
             if (response.IsSuccessStatusCode)
             {
-                var result = await response.Content.ReadAsAsync<TResult>();
-                return result;
+                return await response.Content.ReadAsAsync<TResult>();
             }
 
             // The message includes the request URI, because a 404 here means the endpoint itself
@@ -90,8 +89,7 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
         {
             if (response.IsSuccessStatusCode)
             {
-                var result = await response.Content.ReadAsByteArrayAsync();
-                return result;
+                return await response.Content.ReadAsByteArrayAsync();
             }
 
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -138,8 +136,7 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
         {
             if (response.IsSuccessStatusCode)
             {
-                var result = await response.Content.ReadAsStringAsync();
-                return result;
+                return await response.Content.ReadAsStringAsync();
             }
 
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -276,9 +273,7 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
                 try
                 {
                     var client = this.GetAuthenticatedClientFunc(renewOAuth2Ticket);
-                    var result = await payload(client);
-
-                    return result;
+                    return await payload(client);
                 }
                 catch (AuthenticationException)
                 {

@@ -16,10 +16,9 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
         /// </summary>
         private static string EncodeCredential(string userName, string password)
         {
-            var encoding = Encoding.UTF8;
             var credential = String.Format("{0}:{1}", userName, password);
 
-            return Convert.ToBase64String(encoding.GetBytes(credential));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(credential));
         }
     }
 }

@@ -21,11 +21,11 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
         {
             _client = new LoginHttpClient(proxy)
             {
-                BaseAddress = new System.Uri(tokenEndpointAddress)
+                BaseAddress = new Uri(tokenEndpointAddress)
             };
 
             _client.DefaultRequestHeaders.Accept.Clear();
-            _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue((HeaderMediaTypeJson)));
+            _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HeaderMediaTypeJson));
             _client.DefaultRequestHeaders.Authorization = new BasicAuthenticationHeaderValue(clientId, clientSecret);
         }
 
@@ -73,11 +73,11 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
         private static Dictionary<string, string> Merge(Dictionary<string, string> explicitValues, object extra = null)
         {
             Dictionary<string, string> dictionary = explicitValues;
-            Dictionary<string, string> objectToDictionary = ObjectToDictionary(extra);
-            if (objectToDictionary != null)
+            Dictionary<string, string> extraValues = ObjectToDictionary(extra);
+            if (extraValues != null)
             {
-                dictionary = (from final in explicitValues.Concat(objectToDictionary.Where(@add => !explicitValues.ContainsKey(@add.Key)))
-                              select final).ToDictionary((final) => final.Key, (final) => final.Value);
+                dictionary = explicitValues.Concat(extraValues.Where(pair => !explicitValues.ContainsKey(pair.Key)))
+                    .ToDictionary(pair => pair.Key, pair => pair.Value);
             }
             return dictionary;
         }
@@ -96,21 +96,20 @@ namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
                 return dictionary;
             }
 
-            Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-            string text;
+            Dictionary<string, string> propertyValues = new Dictionary<string, string>();
             // Only string-valued properties with non-empty values are kept, so numbers, nulls and
             // empty strings are dropped. Example: new { acr_values = "x", n = 5 } gives
             // {acr_values=x}.
-            foreach (PropertyInfo current in values.GetType().GetRuntimeProperties())
+            foreach (PropertyInfo property in values.GetType().GetRuntimeProperties())
             {
-                text = (current.GetValue(values) as string);
+                string text = property.GetValue(values) as string;
                 if (!string.IsNullOrEmpty(text))
                 {
-                    dictionary2.Add(current.Name, text);
+                    propertyValues.Add(property.Name, text);
                 }
             }
 
-            return dictionary2;
+            return propertyValues;
         }
     }
 }
