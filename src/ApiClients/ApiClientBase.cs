@@ -1,8 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Formatting;
-using System.Net.Http.Headers;
 using System.Security.Authentication;
 using System.ServiceModel;
 using System.Threading.Tasks;

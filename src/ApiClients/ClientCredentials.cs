@@ -1,7 +1,3 @@
-using System.Net.Http;
-using IXVANOR.Cam.DataService.ValteRia.Configuration;
-using IXVANOR.Mapping.Tool.DataContracts;
-
 namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
 {
   /// <summary>

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using IXVANOR.Cam.DataService.ValteRia.Configuration;
-
 namespace IXVANOR.Cam.DataService.ValteRia.ApiClients
 {
   /// <summary>

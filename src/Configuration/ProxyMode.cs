@@ -1,5 +1,3 @@
-using System.Configuration;
-
 namespace IXVANOR.Cam.DataService.ValteRia.Configuration
 {
   /// <summary>
